@@ -1,6 +1,7 @@
 // Stand-in for the scanner maker's NBioBSP COM SDK (type library NBioBSPCOMLib); no scanner is needed.
-// NBIOBSP_DEVICE is the device-name ID of the one plugged scanner (unset: none). Each file in the
-// NBIOBSP_FINGERS folder is a finger lying on the glass: file name = finger ID, content = its template.
+// NBIOBSP_DEVICE lists the device-name IDs of the plugged scanners, comma-separated (unset: none).
+// Each file in the NBIOBSP_FINGERS folder is a finger lying on the glass: file name = finger ID,
+// content = its template.
 // A FIR is a list of fingers, each its ID byte and two samples (u16 length + bytes); its text is Base64.
 using System;
 using System.Collections.Generic;
@@ -137,28 +138,30 @@ namespace NBioBSPCOMLib
 
     public class DeviceClass : IDevice
     {
-        private int m_enumerated = -1;
+        private int[] m_enumerated = new int[0];
 
-        private static int Plugged()
+        private static int[] Plugged()
         {
-            int nameId;
-            return int.TryParse(Environment.GetEnvironmentVariable("NBIOBSP_DEVICE"), out nameId) ? nameId : -1;
+            string list = Environment.GetEnvironmentVariable("NBIOBSP_DEVICE");
+            return list == null ? new int[0] : list.Split(',').Select(int.Parse).ToArray();
         }
 
         public void Enumerate() { m_enumerated = Plugged(); }
-        public int EnumCount => m_enumerated < 0 ? 0 : 1;
+        public int EnumCount => m_enumerated.Length;
         public string get_EnumDeviceName(int index) => "NBioScanner" + get_EnumDeviceNameID(index);
-        public int get_EnumDeviceID(int index) => get_MakeDeviceID(get_EnumDeviceNameID(index), 0);
-        public int get_EnumDeviceNameID(int index) => index < EnumCount ? m_enumerated : 0;
-        public int get_EnumDeviceInstance(int index) => 0;
+        public int get_EnumDeviceID(int index) => get_MakeDeviceID(get_EnumDeviceNameID(index), get_EnumDeviceInstance(index));
+        public int get_EnumDeviceNameID(int index) => index < EnumCount ? m_enumerated[index] : 0;
+        // Scanners of one model are numbered 0, 1, ... in the order they are plugged.
+        public int get_EnumDeviceInstance(int index) => m_enumerated.Take(index).Count(n => n == get_EnumDeviceNameID(index));
         public int get_MakeDeviceID(int nameId, int instance) => instance << 8 | nameId;
 
         // 255 opens the first scanner; any ID that is not plugged sets ErrorCode.
         public void Open(int deviceId)
         {
-            int plugged = Plugged();
-            ErrorCode = plugged >= 0 && (deviceId == 255 || deviceId == plugged) ? 0 : 1;
-            OpenedDeviceID = ErrorCode == 0 ? plugged : 0;
+            Enumerate();
+            int[] plugged = Enumerable.Range(0, EnumCount).Select(get_EnumDeviceID).ToArray();
+            ErrorCode = plugged.Contains(deviceId) || deviceId == 255 && plugged.Length > 0 ? 0 : 1;
+            OpenedDeviceID = ErrorCode != 0 ? 0 : deviceId == 255 ? plugged[0] : deviceId;
         }
 
         public void Close(int deviceId)
