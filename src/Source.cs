@@ -184,8 +184,8 @@ namespace NBioInterop
             objDevice.Enumerate();
             for (int i = 0; i < this.objDevice.EnumCount; i++)
             {
-                // Add throws if two devices report the same name, because the name is the key.
-                m_devices.Add(objDevice.get_EnumDeviceName(i), new NBioDevice(objDevice.get_EnumDeviceName(i), objDevice.get_EnumDeviceInstance(i).ToString("D2")));
+                // The device ID is the key, so two devices of one model (same name) are both kept.
+                m_devices.Add(objDevice.get_EnumDeviceID(i).ToString(), new NBioDevice(objDevice.get_EnumDeviceName(i), objDevice.get_EnumDeviceInstance(i).ToString("D2")));
 
                 if (this.objDevice.get_EnumDeviceID(i) == 4)
                 {
@@ -248,6 +248,8 @@ namespace NBioInterop
 
             catch (Exception)
             {
+                this.objDevice.Close(deviceID);
+                return false;
             }
             this.mTextFir = objExtraction.TextEncodeFIR;
             // ConvertFP runs on the text result before the blank check, so ByteFir and
@@ -372,11 +374,12 @@ namespace NBioInterop
         }
 
         /// <summary>
-        /// This only drops the references to the COM objects. It neither stops the timer nor closes
-        /// the device.
+        /// This stops the auto-on timer and drops the references to the COM objects. It does not
+        /// close the device.
         /// </summary>
         public void Dispose()
         {
+            this.tmrCheck.Stop();
             this.objDevice = null;
             this.objExtraction = null;
             this.objMatching = null;

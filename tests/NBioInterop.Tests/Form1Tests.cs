@@ -173,6 +173,7 @@ namespace NBioInterop.Tests
 
         [Theory]
         [InlineData("4", "Digital confere.")]
+        [InlineData("4,4", "Digital confere.")]
         [InlineData("5", "Digitais cadastradas: 2 modelos.")]
         public void AutoOn_VerifiesALaidFingerOnlyOnDevice4_UntilTheWindowCloses(string device, string status)
         {
@@ -186,6 +187,13 @@ namespace NBioInterop.Tests
             form.Close();
             label.Text = "";
             Assert.Equal("", Pump(label, 1500));
+
+            // Disposed while polling, NBio stops its own timer.
+            NBio nbio = new NBio();
+            nbio.Init();
+            nbio.UseAutoOn = true;
+            nbio.Dispose();
+            Pump(label, 1500);
         }
     }
 }
