@@ -158,8 +158,9 @@ namespace NBioBSPCOMLib
         // 255 opens the first scanner; any ID that is not plugged sets ErrorCode.
         public void Open(int deviceId)
         {
-            Enumerate();
-            int[] plugged = Enumerable.Range(0, EnumCount).Select(get_EnumDeviceID).ToArray();
+            DeviceClass now = new DeviceClass();
+            now.Enumerate();
+            int[] plugged = Enumerable.Range(0, now.EnumCount).Select(now.get_EnumDeviceID).ToArray();
             ErrorCode = plugged.Contains(deviceId) || deviceId == 255 && plugged.Length > 0 ? 0 : 1;
             OpenedDeviceID = ErrorCode != 0 ? 0 : deviceId == 255 ? plugged[0] : deviceId;
         }
