@@ -51,12 +51,12 @@ namespace NBioInterop
             // Only the simple assembly name is compared, so an already loaded assembly matches
             // whatever version or key was requested. If none is loaded, this returns null and the
             // load fails as usual.
-            string nbioasmname = pkName.Split(',')[0];
+            string requestedName = pkName.Split(',')[0];
 
             System.Reflection.Assembly[] existingAssemblies = AppDomain.CurrentDomain.GetAssemblies();
             foreach (System.Reflection.Assembly asm in existingAssemblies)
             {
-                if (nbioasmname == asm.FullName.Split(',')[0])
+                if (requestedName == asm.FullName.Split(',')[0])
                 {
                     result = asm;
                     break;
@@ -275,7 +275,7 @@ namespace NBioInterop
         {
             // The 8080 bytes are 20 slots of 404 bytes, enough for 10 fingers with two samples
             // each. More than 10 fingers, or a sample over 400 bytes, makes Array.Copy throw.
-            byte[] mFIR = new byte[8080];
+            byte[] byteFir = new byte[8080];
 
             int FPDataSize = 0;
             int FingerID = 0;
@@ -289,11 +289,11 @@ namespace NBioInterop
             for (int i = 0; i < this.objFPData.TotalFingerCount * 2; i = i + 2)
             {
                 //Fixed Tag
-                mFIR[i * 404] = 2;
+                byteFir[i * 404] = 2;
                 //Finger ID
-                mFIR[i * 404 + 1] = (byte)this.objFPData.get_FingerID(i / 2);
+                byteFir[i * 404 + 1] = (byte)this.objFPData.get_FingerID(i / 2);
                 //Seq Num
-                mFIR[i * 404 + 2] = 1;
+                byteFir[i * 404 + 2] = 1;
 
                 FingerID = objFPData.get_FingerID(i / 2);
 
@@ -302,15 +302,15 @@ namespace NBioInterop
                 FPData = (byte[])this.objFPData.get_FPData(FingerID, 0);
 
                 // Only FPDataSize bytes are copied, so unused bytes in the slot stay zero.
-                System.Array.Copy(FPData, 0, mFIR, (i * 404) + 4, FPDataSize);
+                System.Array.Copy(FPData, 0, byteFir, (i * 404) + 4, FPDataSize);
 
 
                 //Fixed Tag
-                mFIR[(i + 1) * 404] = 2;
+                byteFir[(i + 1) * 404] = 2;
                 //Finger ID
-                mFIR[(i + 1) * 404 + 1] = (byte)this.objFPData.get_FingerID(i / 2);
+                byteFir[(i + 1) * 404 + 1] = (byte)this.objFPData.get_FingerID(i / 2);
                 //Seq Num
-                mFIR[(i + 1) * 404 + 2] = 2;
+                byteFir[(i + 1) * 404 + 2] = 2;
 
                 FingerID = objFPData.get_FingerID(i / 2);
 
@@ -318,10 +318,10 @@ namespace NBioInterop
 
                 FPData = (byte[])this.objFPData.get_FPData(FingerID, 1);
 
-                System.Array.Copy(FPData, 0, mFIR, ((i + 1) * 404) + 4, FPDataSize);
+                System.Array.Copy(FPData, 0, byteFir, ((i + 1) * 404) + 4, FPDataSize);
             }
 
-            this.mByteFir = mFIR;
+            this.mByteFir = byteFir;
 
             return true;
         }
