@@ -33,7 +33,7 @@ namespace NBioInterop
         /// The device list is static, so every NBio instance shares it and each DetectDevice call
         /// rebuilds it.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<string,NBioDevice> m_devices = new Dictionary<string,NBioDevice>();
+        private static Dictionary<string,NBioDevice> m_devices = new Dictionary<string,NBioDevice>();
 
         private byte[] mByteFir;
         private string mTextFir = "";
@@ -46,12 +46,10 @@ namespace NBioInterop
         {
             System.Reflection.Assembly result = null;
 
-            string pkName = args.Name;
-
             // Only the simple assembly name is compared, so an already loaded assembly matches
             // whatever version or key was requested. If none is loaded, this returns null and the
             // load fails as usual.
-            string requestedName = pkName.Split(',')[0];
+            string requestedName = args.Name.Split(',')[0];
 
             System.Reflection.Assembly[] existingAssemblies = AppDomain.CurrentDomain.GetAssemblies();
             foreach (System.Reflection.Assembly asm in existingAssemblies)
@@ -123,8 +121,7 @@ namespace NBioInterop
                 // start a second capture. It is restarted even when the capture returned nothing.
                 tmrCheck.Stop();
 
-                string ret = "";
-                ret = Extract(0);
+                string ret = Extract(0);
                 if (ret != "" && onFinger != null)
                 {
                     onFinger(ret);
